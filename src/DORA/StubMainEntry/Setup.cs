@@ -79,7 +79,7 @@ internal class Setup
 
     static byte[] ExtractAppendedZip()
     {
-        var exe = Process.GetCurrentProcess().MainModule.FileName;
+        var exe = System.Reflection.Assembly.GetEntryAssembly().Location;
         using (var fs = File.OpenRead(exe))
         {
             var fileLen = fs.Length;
