@@ -52,6 +52,22 @@ public class SetupTests : IDisposable
     }
 
     [Fact]
+    public void ReinstallFailsOnTheDeleteWhenAnOldFileCannotBeRemoved()
+    {
+        Assert.Equal(0, Run(Packed, "/S").Code);
+        var held = Path.Combine(InstallRoot, "src/server.js");
+        Process.Start("chattr", ["+i", held]).WaitForExit();
+        try
+        {
+            var (code, _, err) = Run(Packed);
+
+            Assert.Equal(1, code);
+            Assert.Contains("Setup failed: Directory not empty", err);
+        }
+        finally { Process.Start("chattr", ["-i", held]).WaitForExit(); }
+    }
+
+    [Fact]
     public void SilentInstallPrintsNothing()
     {
         var (code, output, err) = Run(Packed, "/S");

@@ -40,7 +40,7 @@ internal class Setup
             var zipBytes = ExtractAppendedZip();
             if (Directory.Exists(installRoot))
             {
-                try { Directory.Delete(installRoot, true); } catch { }
+                try { Directory.Delete(installRoot, true); } catch { if (Directory.GetFileSystemEntries(installRoot).Length > 0) throw; }
             }
             Directory.CreateDirectory(installRoot);
 
